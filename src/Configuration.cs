@@ -124,7 +124,6 @@ class Configuration {
 	}
 
 	private Configuration() {
-		SecurityCheck();
 		ProcessConfigurations = new ArrayList();
 		Enabled = false;
 		HideInTaskbar = false;
@@ -138,6 +137,7 @@ class Configuration {
 		ShowTooltips = false;
 		TrayAsGraph = false;
 		failed = false;
+		SecurityCheck();
 
 		StreamReader s = AssertConfigFile();
 

@@ -3,6 +3,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using SmartPrioritizer;
+using Smart_Prioritizer_Installer;
 
 public class Timer
 {

@@ -1,0 +1,151 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace SmartPrioritizer {
+	public class Form1 : Form {
+		static Form1 instance = null;
+
+		ListView list;
+		System.Windows.Forms.Timer timer;
+
+		// What the last update measured: the processes, their names and their usage in percent.
+		Process[] processes = new Process[0];
+		string[] names = new string[0];
+		float[] usages = new float[0];
+		float totalUsage;
+		Hashtable lastTimes = new Hashtable();
+		DateTime lastUpdate = DateTime.Now;
+
+		public static Form1 GetInstance() {
+			if ( instance == null ) {
+				instance = new Form1();
+			}
+			return instance;
+		}
+
+		private Form1() {
+			Text = "Smart Prioritizer";
+			ClientSize = new Size( 540, 420 );
+
+			list = new ListView();
+			list.Dock = DockStyle.Fill;
+			list.View = View.Details;
+			list.FullRowSelect = true;
+			list.MultiSelect = false;
+			list.HideSelection = false;
+			list.Sorting = SortOrder.Ascending;
+			list.Columns.Add( "Process", 180 );
+			list.Columns.Add( "Id", 60 );
+			list.Columns.Add( "Usage", 70 );
+			list.Columns.Add( "Priority", 100 );
+			list.Columns.Add( "Configuration", 100 );
+			Controls.Add( list );
+
+			timer = new System.Windows.Forms.Timer();
+			timer.Interval = (int)( Configuration.GetInstance().UpdateDelay * 1000 );
+			timer.Tick += new EventHandler( TimerTick );
+			Load += new EventHandler( FormLoad );
+		}
+
+		void FormLoad( object sender, EventArgs e ) {
+			UpdateProcesses();
+			timer.Start();
+		}
+
+		void TimerTick( object sender, EventArgs e ) {
+			UpdateProcesses();
+		}
+
+		// Usage is the processor time since the last update over the elapsed time and the processor count.
+		internal void UpdateProcesses() {
+			DateTime now = DateTime.Now;
+			double elapsed = ( now - lastUpdate ).TotalMilliseconds * Environment.ProcessorCount;
+			Process[] current = Process.GetProcesses();
+			string[] currentNames = new string[ current.Length ];
+			float[] currentUsages = new float[ current.Length ];
+			Hashtable times = new Hashtable();
+			float total = 0;
+
+			for ( int i = 0; i < current.Length; i++ ) {
+				try {
+					currentNames[i] = current[i].ProcessName;
+					TimeSpan time = current[i].TotalProcessorTime;
+					times[ current[i].Id ] = time;
+					if ( lastTimes.ContainsKey( current[i].Id ) ) {
+						currentUsages[i] = (float)( ( time - (TimeSpan)lastTimes[ current[i].Id ] ).TotalMilliseconds * 100 / elapsed );
+					}
+				}
+				catch ( Exception ) {
+					// The process exited meanwhile.
+				}
+				total += currentUsages[i];
+			}
+
+			processes = current;
+			names = currentNames;
+			usages = currentUsages;
+			totalUsage = total;
+			lastTimes = times;
+			lastUpdate = now;
+			RefreshList();
+		}
+
+		// "Processor" is the total; any other name is that process, its instances added.
+		public float GetUsageOf( string name ) {
+			if ( name == "Processor" ) {
+				return totalUsage;
+			}
+			float usage = 0;
+			for ( int i = 0; i < names.Length; i++ ) {
+				if ( names[i] == name ) {
+					usage += usages[i];
+				}
+			}
+			return usage;
+		}
+
+		public bool GetProcessOpen( string name ) {
+			return Array.IndexOf( names, name ) > -1;
+		}
+
+		int SelectedId() {
+			if ( list.SelectedItems.Count == 0 ) {
+				return -1;
+			}
+			return (int)list.SelectedItems[0].Tag;
+		}
+
+		void RefreshList() {
+			Configuration config = Configuration.GetInstance();
+			int selected = SelectedId();
+
+			list.BeginUpdate();
+			list.Items.Clear();
+			for ( int i = 0; i < processes.Length; i++ ) {
+				if ( names[i] == null ) {
+					continue;
+				}
+				string priority = "";
+				try {
+					priority = processes[i].PriorityClass.ToString();
+				}
+				catch ( Exception ) {
+				}
+				string state = "";
+				int index = config.IsConfigured( names[i] );
+				if ( index > -1 ) {
+					state = ( (ProcessConfiguration)config.ProcessConfigurations[index] ).Active ? "Active" : "Configured";
+				}
+
+				ListViewItem item = new ListViewItem( new string[] { names[i], processes[i].Id.ToString(), usages[i].ToString( "0.0" ) + "%", priority, state } );
+				item.Tag = processes[i].Id;
+				list.Items.Add( item );
+				item.Selected = ( processes[i].Id == selected );
+			}
+			list.EndUpdate();
+		}
+	}
+}
