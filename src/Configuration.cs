@@ -345,7 +345,7 @@ class Configuration {
 				if ( input == "Manual Runaway Rule" ) {
 					AutoRunawayRule = false;
 				}
-				if ( input == "Enable Priority Boost" ) {
+				if ( input == "Enable Priority Boost" || input == "Use Priority Boost" ) {
 					UsePriorityBoost = true;
 				}
 				if ( input == "Disable Priority Boost" ) {

@@ -84,12 +84,41 @@ namespace SmartPrioritizer {
 				total += currentUsages[i];
 			}
 
+			Configuration config = Configuration.GetInstance();
+			// A process that was there at the last update and is gone now is forgotten.
+			for ( int i = 0; i < processes.Length; i++ ) {
+				int index = config.IsConfigured( names[i] );
+				if ( index > -1 && !times.ContainsKey( processes[i].Id ) ) {
+					( (ProcessConfiguration)config.ProcessConfigurations[index] ).ForgetId( processes[i].Id );
+				}
+			}
+
 			processes = current;
 			names = currentNames;
 			usages = currentUsages;
 			totalUsage = total;
 			lastTimes = times;
 			lastUpdate = now;
+
+			// All usage is measured before any priority is decided, as conditions read other processes' usage.
+			if ( config.Enabled ) {
+				for ( int i = 0; i < current.Length; i++ ) {
+					int index = config.IsConfigured( currentNames[i] );
+					if ( index < 0 || !( (ProcessConfiguration)config.ProcessConfigurations[index] ).Active ) {
+						continue;
+					}
+					try {
+						ProcessPriorityClass priority = ( (ProcessConfiguration)config.ProcessConfigurations[index] ).DeterminePriority( current[i].Id, currentUsages[i] );
+						if ( current[i].PriorityClass != priority ) {
+							current[i].PriorityClass = priority;
+						}
+						current[i].PriorityBoostEnabled = config.UsePriorityBoost;
+					}
+					catch ( Exception ) {
+						// The process refused or exited meanwhile.
+					}
+				}
+			}
 			RefreshList();
 		}
 

@@ -11,6 +11,7 @@ public class StartTests : ProgramTest {
 		Assert.False( Configuration.failed );
 		Assert.True( File.Exists( ConfigFile ) );
 		Assert.True( config.Enabled );
+		Assert.True( config.UsePriorityBoost );
 		Assert.Equal( 1f, config.UpdateDelay );
 		ProcessConfiguration own = (ProcessConfiguration)config.ProcessConfigurations[ config.IsConfigured( "Smart Prioritizer" ) ];
 		Assert.True( own.Active );
