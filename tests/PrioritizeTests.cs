@@ -14,7 +14,8 @@ public class PrioritizeTests : ProgramTest, IDisposable {
 	public PrioritizeTests() {
 		string path = Path.Combine( Path.GetTempPath(), "spbusy" );
 		File.Copy( "/bin/sh", path, true );
-		shell = Run( "/bin/sh", "-c \"" + path + " -c 'while :; do :; done' & echo $!; wait\"" );
+		// The busy process tells its Id once it runs: Mono keeps what it first read of a process.
+		shell = Run( "/bin/sh", "-c \"" + path + " -c 'echo $$; while :; do :; done' & wait\"" );
 		busy = Process.GetProcessById( int.Parse( shell.StandardOutput.ReadLine() ) );
 	}
 
