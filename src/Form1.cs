@@ -9,6 +9,10 @@ namespace SmartPrioritizer {
 		static Form1 instance = null;
 
 		ListView list;
+		MenuStrip menu;
+		ToolStripItem exitItem;
+		ToolStripMenuItem addItem;
+		ToolStripMenuItem activeItem;
 		System.Windows.Forms.Timer timer;
 
 		// What the last update measured: the processes, their names and their usage in percent.
@@ -43,6 +47,25 @@ namespace SmartPrioritizer {
 			list.Columns.Add( "Priority", 100 );
 			list.Columns.Add( "Configuration", 100 );
 			Controls.Add( list );
+
+			menu = new MenuStrip();
+			ToolStripMenuItem file = new ToolStripMenuItem( "&File" );
+			file.DropDownItems.Add( "&Save", null, new EventHandler( SaveClick ) );
+			file.DropDownItems.Add( "&Export...", null, new EventHandler( ExportClick ) );
+			file.DropDownItems.Add( "&Import...", null, new EventHandler( ImportClick ) );
+			file.DropDownItems.Add( "&Merge...", null, new EventHandler( MergeClick ) );
+			file.DropDownItems.Add( "&Reset", null, new EventHandler( ResetClick ) );
+			exitItem = file.DropDownItems.Add( "E&xit", null, new EventHandler( ExitClick ) );
+			menu.Items.Add( file );
+
+			ToolStripMenuItem process = new ToolStripMenuItem( "&Process" );
+			addItem = (ToolStripMenuItem)process.DropDownItems.Add( "&Add To Configuration", null, new EventHandler( AddClick ) );
+			activeItem = (ToolStripMenuItem)process.DropDownItems.Add( "A&ctive", null, new EventHandler( ActiveClick ) );
+			process.DropDownOpening += new EventHandler( ProcessOpening );
+			menu.Items.Add( process );
+
+			Controls.Add( menu );
+			MainMenuStrip = menu;
 
 			timer = new System.Windows.Forms.Timer();
 			timer.Interval = (int)( Configuration.GetInstance().UpdateDelay * 1000 );
@@ -138,6 +161,106 @@ namespace SmartPrioritizer {
 
 		public bool GetProcessOpen( string name ) {
 			return Array.IndexOf( names, name ) > -1;
+		}
+
+		const string FileFilter = "Smart Prioritizer Configuration (*.Configuration)|*.Configuration|All files (*.*)|*.*";
+
+		void SaveClick( object sender, EventArgs e ) {
+			Configuration.GetInstance().Save();
+		}
+
+		void ExportClick( object sender, EventArgs e ) {
+			SaveFileDialog dialog = new SaveFileDialog();
+			dialog.Filter = FileFilter;
+			if ( dialog.ShowDialog( this ) == DialogResult.OK ) {
+				Configuration.GetInstance().ExportConfiguration( dialog.FileName );
+			}
+		}
+
+		// The file chosen to read, or null.
+		string OpenPath() {
+			OpenFileDialog dialog = new OpenFileDialog();
+			dialog.Filter = FileFilter;
+			if ( dialog.ShowDialog( this ) == DialogResult.OK ) {
+				return dialog.FileName;
+			}
+			return null;
+		}
+
+		void ImportClick( object sender, EventArgs e ) {
+			string path = OpenPath();
+			if ( path != null ) {
+				Configuration.GetInstance().ImportConfiguration( path );
+				RefreshList();
+			}
+		}
+
+		void MergeClick( object sender, EventArgs e ) {
+			string path = OpenPath();
+			if ( path != null ) {
+				Configuration.GetInstance().MergeConfiguration( path );
+				RefreshList();
+			}
+		}
+
+		void ResetClick( object sender, EventArgs e ) {
+			Configuration.GetInstance().Reset();
+			RefreshList();
+		}
+
+		void ExitClick( object sender, EventArgs e ) {
+			Close();
+		}
+
+		string SelectedName() {
+			if ( list.SelectedItems.Count == 0 ) {
+				return null;
+			}
+			return list.SelectedItems[0].Text;
+		}
+
+		void ProcessOpening( object sender, EventArgs e ) {
+			Configuration config = Configuration.GetInstance();
+			int index = config.IsConfigured( SelectedName() );
+			addItem.Enabled = SelectedName() != null && index < 0;
+			activeItem.Enabled = index > -1;
+			activeItem.Checked = index > -1 && ( (ProcessConfiguration)config.ProcessConfigurations[index] ).Active;
+		}
+
+		void AddClick( object sender, EventArgs e ) {
+			AddToConfiguration( SelectedName() );
+		}
+
+		void ActiveClick( object sender, EventArgs e ) {
+			SwitchActive( SelectedName() );
+		}
+
+		// With Auto Runaway Rule on, a new configuration gets the rule that the default configuration gives the program.
+		internal void AddToConfiguration( string name ) {
+			Configuration config = Configuration.GetInstance();
+			int index = config.NewProcess( name );
+			if ( index < 0 ) {
+				return;
+			}
+			if ( config.AutoRunawayRule ) {
+				ProcessRule rule = new ProcessRule( ProcessPriorityClass.Idle );
+				rule.Name = "Runaway Control";
+				rule.Enabled = true;
+				rule.Conditions.Add( Condition.FromString( "Total Processor Usage is > 95% for 0 seconds" ) );
+				rule.Conditions.Add( Condition.FromString( "This Process' Usage is > 90% for 2 seconds" ) );
+				( (ProcessConfiguration)config.ProcessConfigurations[index] ).ProcessRules.Add( rule );
+			}
+			RefreshList();
+		}
+
+		internal void SwitchActive( string name ) {
+			Configuration config = Configuration.GetInstance();
+			int index = config.IsConfigured( name );
+			if ( index > -1 ) {
+				ProcessConfiguration pc = (ProcessConfiguration)config.ProcessConfigurations[index];
+				pc.Active = !pc.Active;
+				RefreshList();
+			}
 		}
 
 		int SelectedId() {
