@@ -295,9 +295,12 @@ namespace SmartPrioritizer {
 				ListViewItem item = new ListViewItem( new string[] { names[i], processes[i].Id.ToString(), usages[i].ToString( "0.0" ) + "%", priority, state } );
 				item.Tag = processes[i].Id;
 				list.Items.Add( item );
-				item.Selected = ( processes[i].Id == selected );
 			}
 			list.EndUpdate();
+			// Selected once the list is sorted, as the sorting keeps the selected places rather than the items.
+			for ( int i = 0; i < list.Items.Count; i++ ) {
+				list.Items[i].Selected = (int)list.Items[i].Tag == selected;
+			}
 		}
 	}
 }
