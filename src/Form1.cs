@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace SmartPrioritizer {
@@ -13,7 +14,10 @@ namespace SmartPrioritizer {
 		ToolStripItem exitItem;
 		ToolStripMenuItem addItem;
 		ToolStripMenuItem activeItem;
-		System.Windows.Forms.Timer timer;
+		NotifyIcon notify;
+		// The total usage of the last updates, oldest first, for the notification area's graph.
+		float[] history = new float[16];
+		internal System.Windows.Forms.Timer timer;
 
 		// What the last update measured: the processes, their names and their usage in percent.
 		Process[] processes = new Process[0];
@@ -64,6 +68,20 @@ namespace SmartPrioritizer {
 			process.DropDownOpening += new EventHandler( ProcessOpening );
 			menu.Items.Add( process );
 
+			ToolStripMenuItem options = new ToolStripMenuItem( "&Options" );
+			AddOption( options, "&Enabled", "Enabled" );
+			AddOption( options, "&Hide In Taskbar", "HideInTaskbar" );
+			AddOption( options, "Show In &Notification Area", "ShowInNotify" );
+			AddOption( options, "Start &Minimized", "StartMin" );
+			AddOption( options, "Start With &Windows", "StartWithWin" );
+			AddOption( options, "&Auto Runaway Rule", "AutoRunawayRule" );
+			AddOption( options, "Use Priority &Boost", "UsePriorityBoost" );
+			AddOption( options, "Show &Tooltips", "ShowTooltips" );
+			AddOption( options, "Tray As &Graph", "TrayAsGraph" );
+			options.DropDownItems.Add( "&Update Delay...", null, new EventHandler( UpdateDelayClick ) );
+			options.DropDownOpening += new EventHandler( OptionsOpening );
+			menu.Items.Add( options );
+
 			Controls.Add( menu );
 			MainMenuStrip = menu;
 
@@ -71,6 +89,35 @@ namespace SmartPrioritizer {
 			timer.Interval = (int)( Configuration.GetInstance().UpdateDelay * 1000 );
 			timer.Tick += new EventHandler( TimerTick );
 			Load += new EventHandler( FormLoad );
+
+			notify = new NotifyIcon();
+			notify.Text = "Smart Prioritizer";
+			notify.DoubleClick += new EventHandler( NotifyDoubleClick );
+			FormClosed += new FormClosedEventHandler( WindowClosed );
+
+			Shown += new EventHandler( WindowShown );
+			ApplyOptions();
+		}
+
+		// Minimized once shown and mapped: Mono keeps a window that is minimized before as a normal one.
+		void WindowShown( object sender, EventArgs e ) {
+			if ( Configuration.GetInstance().StartMin ) {
+				BeginInvoke( new MethodInvoker( Minimize ) );
+			}
+		}
+
+		void Minimize() {
+			WindowState = FormWindowState.Minimized;
+		}
+
+		void NotifyDoubleClick( object sender, EventArgs e ) {
+			Show();
+			WindowState = FormWindowState.Normal;
+			Activate();
+		}
+
+		void WindowClosed( object sender, FormClosedEventArgs e ) {
+			notify.Visible = false;
 		}
 
 		void FormLoad( object sender, EventArgs e ) {
@@ -122,6 +169,11 @@ namespace SmartPrioritizer {
 			totalUsage = total;
 			lastTimes = times;
 			lastUpdate = now;
+			Array.Copy( history, 1, history, 0, history.Length - 1 );
+			history[ history.Length - 1 ] = total;
+			if ( config.ShowInNotify && config.TrayAsGraph ) {
+				DrawTray();
+			}
 
 			// All usage is measured before any priority is decided, as conditions read other processes' usage.
 			if ( config.Enabled ) {
@@ -212,6 +264,72 @@ namespace SmartPrioritizer {
 			Close();
 		}
 
+		void AddOption( ToolStripMenuItem options, string text, string field ) {
+			options.DropDownItems.Add( text, null, new EventHandler( OptionClick ) ).Tag = field;
+		}
+
+		void OptionsOpening( object sender, EventArgs e ) {
+			ToolStripItemCollection items = ( (ToolStripMenuItem)sender ).DropDownItems;
+			for ( int i = 0; i < items.Count; i++ ) {
+				if ( items[i].Tag != null ) {
+					( (ToolStripMenuItem)items[i] ).Checked = (bool)typeof( Configuration ).GetField( (string)items[i].Tag ).GetValue( Configuration.GetInstance() );
+				}
+			}
+		}
+
+		void OptionClick( object sender, EventArgs e ) {
+			SwitchOption( (string)( (ToolStripItem)sender ).Tag );
+		}
+
+		// Switches the option that the configuration holds in the field of that name, and applies it.
+		internal void SwitchOption( string field ) {
+			FieldInfo option = typeof( Configuration ).GetField( field );
+			option.SetValue( Configuration.GetInstance(), !(bool)option.GetValue( Configuration.GetInstance() ) );
+			ApplyOptions();
+		}
+
+		void ApplyOptions() {
+			Configuration config = Configuration.GetInstance();
+			ShowInTaskbar = !config.HideInTaskbar;
+			list.ShowItemToolTips = config.ShowTooltips;
+			notify.Visible = config.ShowInNotify;
+			DrawTray();
+		}
+
+		// The notification area shows the window's icon, or the recent total usage as a graph.
+		void DrawTray() {
+			if ( !Configuration.GetInstance().TrayAsGraph ) {
+				notify.Icon = Icon;
+				return;
+			}
+			Bitmap graph = new Bitmap( 16, 16 );
+			Graphics g = Graphics.FromImage( graph );
+			g.Clear( Color.Black );
+			for ( int x = 0; x < history.Length; x++ ) {
+				g.DrawLine( Pens.Lime, x, 15, x, 15 - Math.Min( 15, (int)( history[x] * 16 / 100 ) ) );
+			}
+			g.Dispose();
+			notify.Icon = Icon.FromHandle( graph.GetHicon() );
+		}
+
+		void UpdateDelayClick( object sender, EventArgs e ) {
+			string text = PromptDialog.Ask( "Update Delay", "Seconds between updates:", Configuration.GetInstance().UpdateDelay.ToString(), false );
+			if ( text != null && !SetUpdateDelay( text ) ) {
+				MessageBox.Show( "The update delay must be a positive number of seconds.", "Smart Prioritizer: Update Delay", MessageBoxButtons.OK, MessageBoxIcon.Error );
+			}
+		}
+
+		// Text that is not a positive number of seconds that the timer can take is refused and changes nothing.
+		internal bool SetUpdateDelay( string text ) {
+			float delay;
+			if ( !float.TryParse( text, out delay ) || !( delay * 1000 >= 1 && delay * 1000 <= int.MaxValue ) ) {
+				return false;
+			}
+			Configuration.GetInstance().UpdateDelay = delay;
+			timer.Interval = (int)( delay * 1000 );
+			return true;
+		}
+
 		string SelectedName() {
 			if ( list.SelectedItems.Count == 0 ) {
 				return null;
@@ -263,6 +381,23 @@ namespace SmartPrioritizer {
 			}
 		}
 
+		// A configured process's points and rules, for its row's tooltip.
+		static string Describe( ProcessConfiguration pc ) {
+			string text = "";
+			for ( int i = 0; i < pc.PriorityPoints.Count; i++ ) {
+				PriorityPoint pp = (PriorityPoint)pc.PriorityPoints[i];
+				text += "From " + pp.Usage + "%: " + pp.Priority + "\n";
+			}
+			for ( int i = 0; i < pc.ProcessRules.Count; i++ ) {
+				ProcessRule pr = (ProcessRule)pc.ProcessRules[i];
+				text += pr.Name + ( pr.Enabled ? "" : " (disabled)" ) + ": " + pr.Priority + " when\n";
+				for ( int j = 0; j < pr.Conditions.Count; j++ ) {
+					text += "    " + pr.Conditions[j].ToString() + "\n";
+				}
+			}
+			return text.TrimEnd();
+		}
+
 		int SelectedId() {
 			if ( list.SelectedItems.Count == 0 ) {
 				return -1;
@@ -294,6 +429,9 @@ namespace SmartPrioritizer {
 
 				ListViewItem item = new ListViewItem( new string[] { names[i], processes[i].Id.ToString(), usages[i].ToString( "0.0" ) + "%", priority, state } );
 				item.Tag = processes[i].Id;
+				if ( index > -1 ) {
+					item.ToolTipText = Describe( (ProcessConfiguration)config.ProcessConfigurations[index] );
+				}
 				list.Items.Add( item );
 			}
 			list.EndUpdate();
