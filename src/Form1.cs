@@ -14,6 +14,7 @@ namespace SmartPrioritizer {
 		ToolStripItem exitItem;
 		ToolStripMenuItem addItem;
 		ToolStripMenuItem activeItem;
+		ToolStripMenuItem usePasswordItem;
 		NotifyIcon notify;
 		// The total usage of the last updates, oldest first, for the notification area's graph.
 		float[] history = new float[16];
@@ -82,6 +83,12 @@ namespace SmartPrioritizer {
 			options.DropDownOpening += new EventHandler( OptionsOpening );
 			menu.Items.Add( options );
 
+			ToolStripMenuItem security = new ToolStripMenuItem( "&Security" );
+			security.DropDownItems.Add( "&Set Password...", null, new EventHandler( SetPasswordClick ) );
+			usePasswordItem = (ToolStripMenuItem)security.DropDownItems.Add( "&Use Password", null, new EventHandler( UsePasswordClick ) );
+			security.DropDownOpening += new EventHandler( SecurityOpening );
+			menu.Items.Add( security );
+
 			Controls.Add( menu );
 			MainMenuStrip = menu;
 
@@ -97,6 +104,35 @@ namespace SmartPrioritizer {
 
 			Shown += new EventHandler( WindowShown );
 			ApplyOptions();
+			ApplyAccess();
+		}
+
+		// With access refused, the configuration's menus are disabled; Exit stays.
+		internal void ApplyAccess() {
+			bool open = !Configuration.GetInstance().accessDisabled;
+			for ( int i = 1; i < menu.Items.Count; i++ ) {
+				menu.Items[i].Enabled = open;
+			}
+			ToolStripItemCollection file = ( (ToolStripMenuItem)menu.Items[0] ).DropDownItems;
+			for ( int i = 0; i < file.Count; i++ ) {
+				file[i].Enabled = open || file[i] == exitItem;
+			}
+		}
+
+		void SetPasswordClick( object sender, EventArgs e ) {
+			string password = PromptDialog.Ask( "Set Password", "New password:", "", true );
+			if ( password != null ) {
+				Configuration.GetInstance().SavePassword( password );
+			}
+		}
+
+		void UsePasswordClick( object sender, EventArgs e ) {
+			Configuration config = Configuration.GetInstance();
+			config.UsingPassword = !config.UsingPassword;
+		}
+
+		void SecurityOpening( object sender, EventArgs e ) {
+			usePasswordItem.Checked = Configuration.GetInstance().UsingPassword;
 		}
 
 		// Minimized once shown and mapped: Mono keeps a window that is minimized before as a normal one.
