@@ -215,11 +215,15 @@ namespace SmartPrioritizer {
 			if ( config.Enabled ) {
 				for ( int i = 0; i < current.Length; i++ ) {
 					int index = config.IsConfigured( currentNames[i] );
-					if ( index < 0 || !( (ProcessConfiguration)config.ProcessConfigurations[index] ).Active ) {
+					if ( index < 0 ) {
+						continue;
+					}
+					ProcessConfiguration pc = (ProcessConfiguration)config.ProcessConfigurations[index];
+					if ( !pc.Active ) {
 						continue;
 					}
 					try {
-						ProcessPriorityClass priority = ( (ProcessConfiguration)config.ProcessConfigurations[index] ).DeterminePriority( current[i].Id, currentUsages[i] );
+						ProcessPriorityClass priority = pc.DeterminePriority( current[i].Id, currentUsages[i] );
 						if ( current[i].PriorityClass != priority ) {
 							current[i].PriorityClass = priority;
 						}
