@@ -140,6 +140,11 @@ class Configuration {
 		SecurityCheck();
 
 		StreamReader s = AssertConfigFile();
+		// A configuration that can't be read ends the program, as Main ends when failed.
+		if ( s == null ) {
+			failed = true;
+			return;
+		}
 
 		GetBasicConfig( s );
 		GetConfigurations( s );
@@ -244,39 +249,47 @@ class Configuration {
 				}
 			}
 
-			try {
-				//Write Defaults
-				createFile.WriteLine( "Enabled" );
-				createFile.WriteLine( "Use Priority Boost" );
-				createFile.WriteLine( "Update Delay:" );
-				createFile.WriteLine( "1" );
-				createFile.WriteLine( "Auto Runaway Rule" );
-				createFile.WriteLine( "Show Tooltips" );
-				createFile.WriteLine( "Process List:" );
-				createFile.WriteLine( "Smart Prioritizer:" );
-				createFile.WriteLine( "Active" );
-				createFile.WriteLine( "PriorityPoint:0:4" );
+			// No file is made when the working folder holds one, or when it can't be made.
+			if ( createFile != null ) {
+				try {
+					//Write Defaults
+					createFile.WriteLine( "Enabled" );
+					createFile.WriteLine( "Use Priority Boost" );
+					createFile.WriteLine( "Update Delay:" );
+					createFile.WriteLine( "1" );
+					createFile.WriteLine( "Auto Runaway Rule" );
+					createFile.WriteLine( "Show Tooltips" );
+					createFile.WriteLine( "Process List:" );
+					createFile.WriteLine( "Smart Prioritizer:" );
+					createFile.WriteLine( "Active" );
+					createFile.WriteLine( "PriorityPoint:0:4" );
 
-				createFile.WriteLine( "Process Rule" );
-				createFile.WriteLine( "Runaway Control" );
-				createFile.WriteLine( "Enabled" );
-				createFile.WriteLine( "Idle" );
-				createFile.WriteLine( "Total Processor Usage is > 95% for 0 seconds" );
-				createFile.WriteLine( "This Process' Usage is > 90% for 2 seconds" );
-				createFile.WriteLine( "End Process Rule" );
+					createFile.WriteLine( "Process Rule" );
+					createFile.WriteLine( "Runaway Control" );
+					createFile.WriteLine( "Enabled" );
+					createFile.WriteLine( "Idle" );
+					createFile.WriteLine( "Total Processor Usage is > 95% for 0 seconds" );
+					createFile.WriteLine( "This Process' Usage is > 90% for 2 seconds" );
+					createFile.WriteLine( "End Process Rule" );
 
-				createFile.WriteLine( "End Process" );
-				createFile.Close();
-			}
-			catch ( Exception ) {
-				failed = true;
-				MessageBox.Show( "Smart Prioritizer encountered an error while creating the configuration file. Please restart Smart Prioritizer.", "Smart Prioritizer: Error", MessageBoxButtons.OK, MessageBoxIcon.Error );
+					createFile.WriteLine( "End Process" );
+					createFile.Close();
+				}
+				catch ( Exception ) {
+					failed = true;
+					MessageBox.Show( "Smart Prioritizer encountered an error while creating the configuration file. Please restart Smart Prioritizer.", "Smart Prioritizer: Error", MessageBoxButtons.OK, MessageBoxIcon.Error );
+				}
 			}
 			StartWithWin = true;
 		}
 
+		string path = Application.StartupPath + "\\Smart Prioritizer.Configuration";
+		// Without a file beside the exe, the one in the working folder is read.
+		if ( !File.Exists( path ) ) {
+			path = "Smart Prioritizer.Configuration";
+		}
 		try {
-			return new StreamReader( Application.StartupPath + "\\Smart Prioritizer.Configuration" );
+			return new StreamReader( path );
 		}
 		catch ( Exception ) {
 			MessageBox.Show( "Smart Prioritizer was not able to load the configuration file 'Smart Prioritizer.config'. " +

@@ -24,4 +24,23 @@ public class StartTests : ProgramTest {
 		Assert.Equal( ProcessPriorityClass.Idle, rule.Priority );
 		Assert.Equal( 2, rule.Conditions.Count );
 	}
+
+	[Fact]
+	public void WithNoFileBesideTheExeTheOneInTheWorkingFolderIsRead() {
+		string folder = Path.Combine( Path.GetTempPath(), "spworking" );
+		Directory.CreateDirectory( folder );
+		File.WriteAllText( Path.Combine( folder, "Smart Prioritizer.Configuration" ), "Disabled\nProcess List:\nworking:\nEnd Process\n" );
+		File.Delete( ConfigFile );
+		string current = Directory.GetCurrentDirectory();
+		Directory.SetCurrentDirectory( folder );
+		try {
+			Configuration config = Reload();
+			Assert.False( Configuration.failed );
+			Assert.False( config.Enabled );
+			Assert.True( config.IsConfigured( "working" ) > -1 );
+		}
+		finally {
+			Directory.SetCurrentDirectory( current );
+		}
+	}
 }
