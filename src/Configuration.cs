@@ -701,6 +701,9 @@ class Configuration {
 						if ( type == "Active" ) {
 							pc.Active = true;
 						}
+						if ( type == "Process Rule" ) {
+							pc.ProcessRules.Add( ReadProcessRule( configIn ) );
+						}
 					}
 
 					ProcessConfigurations.Add( pc );
@@ -754,6 +757,9 @@ class Configuration {
 					PriorityPoint pp = (PriorityPoint)pc.PriorityPoints[j];
 					fileOut.WriteLine( "PriorityPoint" + ":" + pp.Usage + ":" + pp.linearPriority );
 				}
+				for ( int j = 0; j < pc.ProcessRules.Count; j++ ) {
+					WriteProcessRule( fileOut, (ProcessRule)pc.ProcessRules[j] );
+				}
 				fileOut.WriteLine( "End Process" );
 			}
 
@@ -762,6 +768,70 @@ class Configuration {
 		catch ( Exception ) {
 			MessageBox.Show( "There was an error while writing the configuration file. The changes made to the configuration may not have been changed.", "Smart Prioritizer: Error Saving Configuration", MessageBoxButtons.OK, MessageBoxIcon.Error );
 		}
+	}
+
+	// Writes a process rule as Save does.
+	private void WriteProcessRule( StreamWriter config, ProcessRule pr ) {
+		config.WriteLine( "Process Rule" );
+		config.WriteLine( pr.Name );
+		config.WriteLine( pr.Enabled ? "Enabled" : "Disabled" );
+		switch ( pr.Priority ) {
+			case ProcessPriorityClass.RealTime:
+				config.WriteLine( "RealTime" );
+				break;
+			case ProcessPriorityClass.Normal:
+				config.WriteLine( "Normal" );
+				break;
+			case ProcessPriorityClass.Idle:
+				config.WriteLine( "Idle" );
+				break;
+			case ProcessPriorityClass.High:
+				config.WriteLine( "High" );
+				break;
+			case ProcessPriorityClass.BelowNormal:
+				config.WriteLine( "Below Normal" );
+				break;
+			case ProcessPriorityClass.AboveNormal:
+				config.WriteLine( "Above Normal" );
+				break;
+		}
+		for ( int k = 0; k < pr.Conditions.Count; k++ ) {
+			config.WriteLine( pr.Conditions[k].ToString() );
+		}
+		config.WriteLine( "End Process Rule" );
+	}
+
+	// Reads a process rule as GetConfigurations does, from the line after "Process Rule" through "End Process Rule".
+	private ProcessRule ReadProcessRule( StreamReader config ) {
+		string ruleName = config.ReadLine();
+		bool ruleEnabled = config.ReadLine() == "Enabled";
+		ProcessPriorityClass priority = ProcessPriorityClass.Normal;
+		string name = config.ReadLine();
+		if ( name == "Idle" ) {
+			priority = ProcessPriorityClass.Idle;
+		}
+		if ( name == "Below Normal" ) {
+			priority = ProcessPriorityClass.BelowNormal;
+		}
+		if ( name == "Above Normal" ) {
+			priority = ProcessPriorityClass.AboveNormal;
+		}
+		if ( name == "High" ) {
+			priority = ProcessPriorityClass.High;
+		}
+		if ( name == "RealTime" ) {
+			priority = ProcessPriorityClass.RealTime;
+		}
+
+		ProcessRule pr = new ProcessRule( priority );
+		pr.Name = ruleName;
+		pr.Enabled = ruleEnabled;
+		name = config.ReadLine();
+		while ( name != "End Process Rule" ) {
+			pr.Conditions.Add( Condition.FromString( name ) );
+			name = config.ReadLine();
+		}
+		return pr;
 	}
 
 	public void MergeConfiguration( string path ) {
@@ -799,6 +869,7 @@ class Configuration {
 					}
 					if ( pc != null ) {
 						pc.PriorityPoints.Clear();
+						pc.ProcessRules.Clear();
 					}
 					while ( true ) {
 						input = configIn.ReadLine();
@@ -826,6 +897,12 @@ class Configuration {
 						if ( type == "Active" ) {
 							if ( pc != null )
 								pc.Active = true;
+						}
+						if ( type == "Process Rule" ) {
+							ProcessRule pr = ReadProcessRule( configIn );
+							if ( pc != null ) {
+								pc.ProcessRules.Add( pr );
+							}
 						}
 					}
 					if ( pc != null && IsConfigured( mergeName ) == -1 ) {

@@ -54,6 +54,11 @@ public class FileAndProcessTests : ProgramTest {
 		ProcessConfiguration pc = Configured( config, "Smart Prioritizer" );
 		Assert.True( pc.Active );
 		Assert.Equal( ProcessPriorityClass.High, ( (PriorityPoint)Assert.Single( pc.PriorityPoints ) ).Priority );
+		ProcessRule rule = (ProcessRule)Assert.Single( pc.ProcessRules );
+		Assert.Equal( "Runaway Control", rule.Name );
+		Assert.True( rule.Enabled );
+		Assert.Equal( ProcessPriorityClass.Idle, rule.Priority );
+		Assert.Equal( "This Process' Usage is > 90% for 2 seconds", rule.Conditions[1].ToString() );
 	}
 
 	[Fact]
@@ -68,6 +73,7 @@ public class FileAndProcessTests : ProgramTest {
 		Configured( config, "kept" );
 		Configured( config, "exported" );
 		Assert.True( Configured( config, "Smart Prioritizer" ).Active );
+		Assert.Equal( "Runaway Control", ( (ProcessRule)Assert.Single( Configured( config, "Smart Prioritizer" ).ProcessRules ) ).Name );
 	}
 
 	[Fact]
