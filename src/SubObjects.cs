@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using SmartPrioritizer;
 using Smart_Prioritizer_Installer;
 
@@ -22,14 +21,13 @@ public class Condition
 
     private ArrayList Timers;
 
-    public Condition(ConditionTypes type, string source, byte usage, [MarshalAs(UnmanagedType.U1)] bool compareaslessthan, float time)
+    public Condition(ConditionTypes type, string source, byte usage, bool compareaslessthan, float time)
     {
         // Usage is cast to sbyte, so values above 127 wrap to negative numbers.
         Type = type; Source = source; Usage = (sbyte)usage; CompareAsLessThan = compareaslessthan; Time = time;
         Timers = new ArrayList();
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
     public bool Test(int Id, float ThisUsage)
     {
         Timer t;
@@ -226,7 +224,6 @@ public class ProcessRule
         Conditions = new ArrayList();
     }
 
-    [return: MarshalAs(UnmanagedType.U1)]
     public bool GetStatus(int Id, float Usage)
     {
         // A disabled rule or a rule with no conditions never applies, and its condition timers are
