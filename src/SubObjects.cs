@@ -339,7 +339,7 @@ internal class ProcessConfiguration
         PriorityPoints = new ArrayList();
         // A zero-usage Normal point is seeded so DeterminePriority has a base point before any
         // others are added.
-        PriorityPoints.Add(new PriorityPoint((sbyte)0, ProcessPriorityClass.Normal));
+        PriorityPoints.Add(new PriorityPoint(0, ProcessPriorityClass.Normal));
         ProcessRules = new ArrayList();
     }
 
@@ -353,10 +353,9 @@ internal class ProcessConfiguration
         for (int ipp = 0; ipp < PriorityPoints.Count; ipp++)
         {
             PriorityPoint pp = (PriorityPoint)PriorityPoints[ipp];
-            double smallestandfurthest = (Double)pp.Usage;
             // The first point also applies when usage is below its threshold, so some point always
             // matches once the list holds at least one entry.
-            if (smallestandfurthest <= Usage || (smallestandfurthest > Usage && ipp == 0))
+            if (pp.Usage <= Usage || (pp.Usage > Usage && ipp == 0))
             { p = pp.Priority; }
         }
 

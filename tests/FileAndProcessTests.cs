@@ -19,7 +19,7 @@ public class FileAndProcessTests : ProgramTest {
 		config.StartMin = true;
 		config.UpdateDelay = 2.5f;
 		ProcessConfiguration pc = (ProcessConfiguration)config.ProcessConfigurations[ config.NewProcess( "saved" ) ];
-		pc.PriorityPoints.Add( new PriorityPoint( (sbyte)30, ProcessPriorityClass.AboveNormal ) );
+		pc.PriorityPoints.Add( new PriorityPoint( 30, ProcessPriorityClass.AboveNormal ) );
 		ProcessRule rule = new ProcessRule( ProcessPriorityClass.BelowNormal );
 		rule.Name = "Quiet";
 		rule.Conditions.Add( new Condition( ConditionTypes.AnotherProcessesUsage, "other", 40, true, 1.5f ) );

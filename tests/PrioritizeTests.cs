@@ -57,7 +57,7 @@ public class PrioritizeTests : ProgramTest, IDisposable {
 		Configuration config = Configuration.GetInstance();
 		ProcessConfiguration pc = (ProcessConfiguration)config.ProcessConfigurations[ config.NewProcess( "spbusy" ) ];
 		pc.Active = true;
-		pc.PriorityPoints.Add( new PriorityPoint( (sbyte)10, ProcessPriorityClass.BelowNormal ) );
+		pc.PriorityPoints.Add( new PriorityPoint( 10, ProcessPriorityClass.BelowNormal ) );
 		return pc;
 	}
 
