@@ -172,8 +172,8 @@ public class Condition
         {
             // The number is read backwards from the first '%' to the preceding space, e.g. "... is
             // > 80% for 5 seconds" gives 80; values outside 0 to 255 make Convert.ToByte throw.
-            int indexofpercent2 = str.LastIndexOf(" ", percent) + 1;
-            usage = Convert.ToByte(str.Substring(indexofpercent2, percent - indexofpercent2));
+            int usageStart = str.LastIndexOf(" ", percent) + 1;
+            usage = Convert.ToByte(str.Substring(usageStart, percent - usageStart));
         }
         bool less = false;
         // Any '<' anywhere in the text, including inside a process name, marks the condition as a
@@ -184,8 +184,8 @@ public class Condition
         int secs = str.LastIndexOf(" seconds");
         // Time is the token just before the last " seconds"; text without " seconds" makes the
         // search start at -2 and throw.
-        int seconds = str.LastIndexOf(" ", secs - 1) + 1;
-        float time = (float)Convert.ToDecimal(str.Substring(seconds, secs - seconds));
+        int timeStart = str.LastIndexOf(" ", secs - 1) + 1;
+        float time = (float)Convert.ToDecimal(str.Substring(timeStart, secs - timeStart));
 
         return new Condition(conditionType, source, usage, less, time);
     }
