@@ -53,8 +53,6 @@ class Configuration {
 			byte[] hash=null;
 			MD5 MD5 = null;
 
-			hash = null;
-
 			try {
 				security = Registry.LocalMachine;
 				security = security.OpenSubKey( "SOFTWARE\\Smart Prioritizer", true );
@@ -79,7 +77,6 @@ class Configuration {
 		RegistryKey security = null;
 		byte[] hash;
 		MD5 MD5 = null;
-		hash = null;
 
 		try {
 			security = Registry.LocalMachine;
@@ -87,8 +84,7 @@ class Configuration {
 			MD5 = new MD5CryptoServiceProvider();
 			hash = MD5.ComputeHash( Module1.StringToByteArray( password ) );
 			security.SetValue( "Security Password", hash, RegistryValueKind.Binary );
-			bool old = usingPassword;
-			UsingPassword = old;
+			UsingPassword = usingPassword;
 		}
 		catch ( Exception ) {
 			MessageBox.Show( "Smart Prioritizer was not able to save the password changes to the registry. Make sure you have access to 'HKEY_LOCAL_MACHINE\\Software\\Smart Prioritizer'.", "Smart Prioritizer: Password Set Error", MessageBoxButtons.OK, MessageBoxIcon.Error );
@@ -99,8 +95,6 @@ class Configuration {
 		RegistryKey security = null;
 		MD5 MD5 = null;
 		byte[] checkPassword = null;
-
-		MD5 = null;
 
 		try {
 			security = Registry.LocalMachine;
@@ -157,14 +151,10 @@ class Configuration {
 		RegistryKey SMsecurity = null;
 		RegistryKey config = null;
 
-		config = null;
-		SMsecurity = null;
 		byte[] options=null,password=null;
 		byte[] checkPass=null;
 		byte[] hash=null;
 		MD5 MD5=null;
-
-		hash = null;
 
 		try {
 			usingPassword = false;
