@@ -51,7 +51,7 @@ class Configuration {
 			byte[] newOptions=null;
 			byte[] password=null;
 			byte[] hash=null;
-			MD5 MD5 = null;
+			MD5 md5 = null;
 
 			try {
 				security = Registry.LocalMachine;
@@ -62,8 +62,8 @@ class Configuration {
 					newOptions[i] = password[i];
 				}
 				newOptions[ newOptions.Length - 1 ] = (byte)(value == true ? 255 : 0);
-				MD5 = new MD5CryptoServiceProvider();
-				hash = MD5.ComputeHash( newOptions );
+				md5 = new MD5CryptoServiceProvider();
+				hash = md5.ComputeHash( newOptions );
 				security.SetValue( "Security Options", hash, RegistryValueKind.Binary );
 				usingPassword = value;
 			}
@@ -76,13 +76,13 @@ class Configuration {
 	public void SavePassword( string password ) {
 		RegistryKey security = null;
 		byte[] hash;
-		MD5 MD5 = null;
+		MD5 md5 = null;
 
 		try {
 			security = Registry.LocalMachine;
 			security = security.OpenSubKey( "SOFTWARE\\Smart Prioritizer", true );
-			MD5 = new MD5CryptoServiceProvider();
-			hash = MD5.ComputeHash( Module1.StringToByteArray( password ) );
+			md5 = new MD5CryptoServiceProvider();
+			hash = md5.ComputeHash( Module1.StringToByteArray( password ) );
 			security.SetValue( "Security Password", hash, RegistryValueKind.Binary );
 			UsingPassword = usingPassword;
 		}
@@ -93,7 +93,7 @@ class Configuration {
 
 	public bool CheckPassword( string password ) {
 		RegistryKey security = null;
-		MD5 MD5 = null;
+		MD5 md5 = null;
 		byte[] checkPassword = null;
 
 		try {
@@ -102,9 +102,9 @@ class Configuration {
 			security = security.OpenSubKey( "SOFTWARE\\Smart Prioritizer", false );
 			checkPassword = (byte[])security.GetValue( "Security Password" );
 
-			MD5 = new MD5CryptoServiceProvider();
+			md5 = new MD5CryptoServiceProvider();
 
-			return ( Module1.CompareByteArray( MD5.ComputeHash( Module1.StringToByteArray( password ) ), checkPassword ) );
+			return ( Module1.CompareByteArray( md5.ComputeHash( Module1.StringToByteArray( password ) ), checkPassword ) );
 		}
 		catch ( Exception ) {
 
@@ -154,7 +154,7 @@ class Configuration {
 		byte[] options=null,password=null;
 		byte[] checkPass=null;
 		byte[] hash=null;
-		MD5 MD5=null;
+		MD5 md5=null;
 
 		try {
 			usingPassword = false;
@@ -179,8 +179,8 @@ class Configuration {
 						hash[i] = password[i];
 					}
 					hash[ hash.Length - 1 ] = 0;
-					MD5 = new MD5CryptoServiceProvider();
-					checkPass = MD5.ComputeHash( hash );
+					md5 = new MD5CryptoServiceProvider();
+					checkPass = md5.ComputeHash( hash );
 
 					if ( Module1.CompareByteArray( options, checkPass ) ) {
 						usingPassword = false;
@@ -188,7 +188,7 @@ class Configuration {
 					}
 					else {
 						hash[ hash.Length - 1 ] = 255;
-						checkPass = MD5.ComputeHash( hash );
+						checkPass = md5.ComputeHash( hash );
 						if ( Module1.CompareByteArray( options, checkPass ) ) {
 							usingPassword = true;
 							return true;

@@ -11,9 +11,9 @@ namespace Smart_Prioritizer_Installer {
 		}
 
 		public static void Install() {
-			MD5 MD5 = new MD5CryptoServiceProvider();
+			MD5 md5 = new MD5CryptoServiceProvider();
 			// The password's hash is taken as the program's SavePassword takes it; the empty password has no bytes.
-			byte[] password = MD5.ComputeHash( new byte[0] );
+			byte[] password = md5.ComputeHash( new byte[0] );
 			// The options are the hash of the password's hash followed by 0, which marks no password in use.
 			byte[] options = new byte[ password.Length + 1 ];
 			password.CopyTo( options, 0 );
@@ -21,7 +21,7 @@ namespace Smart_Prioritizer_Installer {
 
 			RegistryKey security = Registry.LocalMachine.CreateSubKey( "SOFTWARE\\Smart Prioritizer" );
 			security.SetValue( "Security Password", password, RegistryValueKind.Binary );
-			security.SetValue( "Security Options", MD5.ComputeHash( options ), RegistryValueKind.Binary );
+			security.SetValue( "Security Options", md5.ComputeHash( options ), RegistryValueKind.Binary );
 			security.Close();
 			Registry.LocalMachine.CreateSubKey( "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run" ).Close();
 		}
