@@ -85,8 +85,6 @@ public class Condition
             if (!t.Passing)
             {
                 t.Passing = true;
-                // Module1.clock() is divided by 1000 to get seconds, so it is taken to count
-                // milliseconds.
                 t.Clock = (float)(Module1.clock() / 1000d);
             }
             else
