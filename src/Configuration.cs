@@ -377,8 +377,6 @@ class Configuration {
 	private void GetConfigurations( StreamReader config ) {
 		string input = config.ReadLine();
 		int indexOf;
-		string name;
-		ProcessPriorityClass ProcessRulePriority = ProcessPriorityClass.Normal;
 
 		if ( input != null ) {
 			while ( input != null ) {
@@ -416,43 +414,7 @@ class Configuration {
 						pc.Active = true;
 					}
 					if ( type == "Process Rule" ) {
-						string ruleName = config.ReadLine();
-
-						bool ruleEnabled = config.ReadLine() == "Enabled";
-						ProcessRulePriority = ProcessPriorityClass.Normal;
-
-						name = config.ReadLine();
-						if ( name == "Idle" ) {
-							ProcessRulePriority = ProcessPriorityClass.Idle;
-						}
-						if ( name == "Below Normal" ) {
-							ProcessRulePriority = ProcessPriorityClass.BelowNormal;
-						}
-						if ( name == "Normal" ) {
-							ProcessRulePriority = ProcessPriorityClass.Normal;
-						}
-						if ( name == "Above Normal" ) {
-							ProcessRulePriority = ProcessPriorityClass.AboveNormal;
-						}
-						if ( name == "High" ) {
-							ProcessRulePriority = ProcessPriorityClass.High;
-						}
-						if ( name == "RealTime" ) {
-							ProcessRulePriority = ProcessPriorityClass.RealTime;
-						}
-
-						ProcessRule pr = new ProcessRule( ProcessRulePriority );
-						pr.Name = ruleName;
-						pr.Enabled = ruleEnabled;
-						name = config.ReadLine();
-						if ( name != "End Process Rule" ) {
-							do {
-								pr.Conditions.Add( Condition.FromString( name ) );
-								name = config.ReadLine();
-							} while ( name != "End Process Rule" );
-						}
-
-						pc.ProcessRules.Add( pr );
+						pc.ProcessRules.Add( ReadProcessRule( config ) );
 					}
 				}
 
@@ -575,47 +537,7 @@ class Configuration {
 			//backup ProcessRules
 			for ( int j = 0; j < pc.ProcessRules.Count; j++ ) {
 				ProcessRule pr = (ProcessRule)pc.ProcessRules[j];
-
-
-				config.WriteLine( "Process Rule" );
-				config.WriteLine( pr.Name );
-
-				string x;
-				if ( pr.Enabled ) {
-					x = "Enabled";
-				}
-				else {
-					x = "Disabled";
-				}
-				config.WriteLine( x );
-
-				switch ( pr.Priority ) {
-					case ProcessPriorityClass.RealTime:
-						config.WriteLine( "RealTime" );
-						break;
-					case ProcessPriorityClass.Normal:
-						config.WriteLine( "Normal" );
-						break;
-					case ProcessPriorityClass.Idle:
-						config.WriteLine( "Idle" );
-						break;
-					case ProcessPriorityClass.High:
-						config.WriteLine( "High" );
-						break;
-					case ProcessPriorityClass.BelowNormal:
-						config.WriteLine( "Below Normal" );
-						break;
-					case ProcessPriorityClass.AboveNormal:
-						config.WriteLine( "Above Normal" );
-						break;
-					default:
-						break;
-				}
-				for ( int k = 0; k < pr.Conditions.Count; k++ ) {
-					Condition c = (Condition)pr.Conditions[k];
-					config.WriteLine( c.ToString() );
-				}
-				config.WriteLine( "End Process Rule" );
+				WriteProcessRule( config, pr );
 			}
 
 			config.WriteLine( "End Process" );
@@ -760,11 +682,20 @@ class Configuration {
 		}
 	}
 
-	// Writes a process rule as Save does.
+	// Writes a process rule, for Save and Export.
 	private void WriteProcessRule( StreamWriter config, ProcessRule pr ) {
 		config.WriteLine( "Process Rule" );
 		config.WriteLine( pr.Name );
-		config.WriteLine( pr.Enabled ? "Enabled" : "Disabled" );
+
+		string x;
+		if ( pr.Enabled ) {
+			x = "Enabled";
+		}
+		else {
+			x = "Disabled";
+		}
+		config.WriteLine( x );
+
 		switch ( pr.Priority ) {
 			case ProcessPriorityClass.RealTime:
 				config.WriteLine( "RealTime" );
@@ -784,43 +715,57 @@ class Configuration {
 			case ProcessPriorityClass.AboveNormal:
 				config.WriteLine( "Above Normal" );
 				break;
+			default:
+				break;
 		}
 		for ( int k = 0; k < pr.Conditions.Count; k++ ) {
-			config.WriteLine( pr.Conditions[k].ToString() );
+			Condition c = (Condition)pr.Conditions[k];
+			config.WriteLine( c.ToString() );
 		}
 		config.WriteLine( "End Process Rule" );
 	}
 
-	// Reads a process rule as GetConfigurations does, from the line after "Process Rule" through "End Process Rule".
+	// Reads a process rule, for the configuration's load, Import and Merge, from the line after "Process Rule" through "End Process Rule".
 	private ProcessRule ReadProcessRule( StreamReader config ) {
+		string name;
+		ProcessPriorityClass ProcessRulePriority;
+
 		string ruleName = config.ReadLine();
+
 		bool ruleEnabled = config.ReadLine() == "Enabled";
-		ProcessPriorityClass priority = ProcessPriorityClass.Normal;
-		string name = config.ReadLine();
+		ProcessRulePriority = ProcessPriorityClass.Normal;
+
+		name = config.ReadLine();
 		if ( name == "Idle" ) {
-			priority = ProcessPriorityClass.Idle;
+			ProcessRulePriority = ProcessPriorityClass.Idle;
 		}
 		if ( name == "Below Normal" ) {
-			priority = ProcessPriorityClass.BelowNormal;
+			ProcessRulePriority = ProcessPriorityClass.BelowNormal;
+		}
+		if ( name == "Normal" ) {
+			ProcessRulePriority = ProcessPriorityClass.Normal;
 		}
 		if ( name == "Above Normal" ) {
-			priority = ProcessPriorityClass.AboveNormal;
+			ProcessRulePriority = ProcessPriorityClass.AboveNormal;
 		}
 		if ( name == "High" ) {
-			priority = ProcessPriorityClass.High;
+			ProcessRulePriority = ProcessPriorityClass.High;
 		}
 		if ( name == "RealTime" ) {
-			priority = ProcessPriorityClass.RealTime;
+			ProcessRulePriority = ProcessPriorityClass.RealTime;
 		}
 
-		ProcessRule pr = new ProcessRule( priority );
+		ProcessRule pr = new ProcessRule( ProcessRulePriority );
 		pr.Name = ruleName;
 		pr.Enabled = ruleEnabled;
 		name = config.ReadLine();
-		while ( name != "End Process Rule" ) {
-			pr.Conditions.Add( Condition.FromString( name ) );
-			name = config.ReadLine();
+		if ( name != "End Process Rule" ) {
+			do {
+				pr.Conditions.Add( Condition.FromString( name ) );
+				name = config.ReadLine();
+			} while ( name != "End Process Rule" );
 		}
+
 		return pr;
 	}
 
